@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
+
+namespace Shide
+{
+	class Program
+	{
+		internal static Process processTemp;
+		internal static int pid = -1;
+		
+		internal static void read()
+		{
+			while( true )
+			{
+				try
+				{
+					string line = Console.ReadLine();
+					// Empty lines are not forwarded to the script.
+					if ( line != null && line.Length > 0  )
+					{
+						processTemp.StandardInput.WriteLine(line);
+					}
+				} 
+				catch( System.IO.IOException )
+				{
+					throw;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Polls every five seconds; GetProcessById throws ArgumentException once the watched
+		/// process is gone, and the script is sent "exit:" and then killed.
+		/// </summary>
+		internal static void pidverify()
+		{
+			while( true )
+			{
+				try
+				{
+					Process existingProcess = Process.GetProcessById(pid);
+				} 
+				catch( System.ArgumentException )
+				{
+					if ( processTemp != null )
+					{
+						processTemp.StandardInput.Write("exit:\n");
+						processTemp.Kill();
+					}
+				}
+
+				Thread.Sleep(5000);
+			}
+		}
+
+		static string ProgramFilesx86()
+		{
+			string platform = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432");
+
+			// In a 64-bit process, or a 32-bit one on a 64-bit system, the x86 folder is used.
+			if (8 == IntPtr.Size
+			    || (!String.IsNullOrEmpty(platform) && platform != ""))
+			{
+				return Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+			}
+
+			return Environment.GetEnvironmentVariable("ProgramFiles");
+		}
+
+		[STAThread]
+		static void Main(string[] args)
+		{
+			string appdata = Environment.GetEnvironmentVariable("APPDATA");
+
+			appdata += "\\npm\\kwcore.cmd";
+			FileInfo fi = new FileInfo(appdata);
+			if( !fi.Exists )
+			{
+				appdata = Environment.GetEnvironmentVariable("USERPROFILE");
+				appdata += "\\Kawix\\bin\\kwcore.exe";
+				fi = new FileInfo(appdata);
+				if( !fi.Exists )
+				{
+					appdata = ProgramFilesx86();
+					appdata+="\\Kawix\\core\\kwcore.exe";
+				}
+			}
+			
+			// Only the first argument is read, as the watched process id; a non-numeric value
+			// makes Int32.Parse throw before the script starts.
+			if( args.Length != 0 )
+			{
+				pid = Int32.Parse(args[0]);
+			}
+			
+			
+		    /* 
+		     * Create your Process
+		     */
+		    ProcessStartInfo newproccess = new ProcessStartInfo();
+		    newproccess.FileName = appdata;
+
+			string processfile =  Assembly.GetExecutingAssembly().Location + ".js";
+			// Quoted so a path with spaces stays one argument.
+			newproccess.Arguments = "\"" + processfile + "\"";
+			
+		    newproccess.RedirectStandardOutput = true;
+		    newproccess.RedirectStandardError = false;
+		    newproccess.RedirectStandardInput= true;
+		    newproccess.UseShellExecute = false;
+		    newproccess.CreateNoWindow = true;
+			
+		    processTemp = new Process();
+		    processTemp.StartInfo                  = newproccess;
+		    processTemp.EnableRaisingEvents = true;
+		    
+		    try {
+		    	processTemp.Start();
+		    } 
+		    catch (Exception) {
+		    	throw;
+		    }
+		    
+		    // Exited is attached after Start; a script that ends before this line runs will not
+		    // end this launcher.
+		    processTemp.Exited += new EventHandler(
+		    			(object e, EventArgs h) => {
+		                 Process.GetCurrentProcess().Kill();
+		             });
+
+		    processTemp.OutputDataReceived += new DataReceivedEventHandler(
+		    (sender,e) =>
+		    {
+		    	Console.WriteLine(e.Data);
+		    });
+		    
+		    Thread threadWrite = new Thread(read);
+		    threadWrite.Start();
+
+		    if( pid > -1 )
+		    {
+		    	Thread threadVerify = new Thread(pidverify);
+		    	threadVerify.Start();
+		    }
+
+		    // Lines reach the console only after this call; the Exited handler ending this process
+		    // is what stops the foreground read thread.
+		    processTemp.BeginOutputReadLine();
+		}
+	}
+}
