@@ -42,6 +42,7 @@ namespace Shide
 				try
 				{
 					Process existingProcess = Process.GetProcessById(pid);
+					existingProcess.Dispose();
 				} 
 				catch( System.ArgumentException )
 				{
