@@ -118,6 +118,12 @@ namespace Shide
 		    processTemp.StartInfo                  = newproccess;
 		    processTemp.EnableRaisingEvents = true;
 		    
+		    // Exited is attached before Start, so a script that ends at once still ends this launcher.
+		    processTemp.Exited += new EventHandler(
+		    			(object e, EventArgs h) => {
+		                 Process.GetCurrentProcess().Kill();
+		             });
+		    
 		    try {
 		    	processTemp.Start();
 		    } 
@@ -125,13 +131,6 @@ namespace Shide
 		    	throw;
 		    }
 		    
-		    // Exited is attached after Start; a script that ends before this line runs will not
-		    // end this launcher.
-		    processTemp.Exited += new EventHandler(
-		    			(object e, EventArgs h) => {
-		                 Process.GetCurrentProcess().Kill();
-		             });
-
 		    processTemp.OutputDataReceived += new DataReceivedEventHandler(
 		    (sender,e) =>
 		    {
