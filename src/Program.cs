@@ -120,7 +120,7 @@ namespace Shide
 		    
 		    // Exited is attached before Start, so a script that ends at once still ends this launcher.
 		    processTemp.Exited += new EventHandler(
-		    			(object e, EventArgs h) => {
+		    			(object sender, EventArgs e) => {
 		                 Process.GetCurrentProcess().Kill();
 		             });
 		    
