@@ -101,21 +101,21 @@ namespace Shide
 		    /* 
 		     * Create your Process
 		     */
-		    ProcessStartInfo newproccess = new ProcessStartInfo();
-		    newproccess.FileName = appdata;
+		    ProcessStartInfo startInfo = new ProcessStartInfo();
+		    startInfo.FileName = appdata;
 
 			string processfile =  Assembly.GetExecutingAssembly().Location + ".js";
 			// Quoted so a path with spaces stays one argument.
-			newproccess.Arguments = "\"" + processfile + "\"";
+			startInfo.Arguments = "\"" + processfile + "\"";
 			
-		    newproccess.RedirectStandardOutput = true;
-		    newproccess.RedirectStandardError = false;
-		    newproccess.RedirectStandardInput= true;
-		    newproccess.UseShellExecute = false;
-		    newproccess.CreateNoWindow = true;
+		    startInfo.RedirectStandardOutput = true;
+		    startInfo.RedirectStandardError = false;
+		    startInfo.RedirectStandardInput= true;
+		    startInfo.UseShellExecute = false;
+		    startInfo.CreateNoWindow = true;
 			
 		    processTemp = new Process();
-		    processTemp.StartInfo                  = newproccess;
+		    processTemp.StartInfo                  = startInfo;
 		    processTemp.EnableRaisingEvents = true;
 		    
 		    // Exited is attached before Start, so a script that ends at once still ends this launcher.
